@@ -37,9 +37,9 @@ namespace RALLENIA_52_ChangeMAC
                 if (c == '\r')
                     break;
 
-                // Backspace removes the last typed character; an empty input is passed on to
-                // Initialize as it is.
-                if (c == 8)
+                // Backspace (DEL, 127, on a Linux terminal) removes the last typed character; an
+                // empty input is passed on to Initialize as it is.
+                if (c == 8 || c == 127)
                 {
                     if (ipadr.Length > 0)
                         ipadr = ipadr.Remove(ipadr.Length - 1);
