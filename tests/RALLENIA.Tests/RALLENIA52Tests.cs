@@ -155,7 +155,7 @@ namespace RALLENIA.Tests
         }
 
         [Fact]
-        public void ThePollRaisesValuesUpdatedOnChangeUntilDisposed()
+        public async Task ThePollRaisesValuesUpdatedOnChangeUntilDisposed()
         {
             for (int register = 20; register < 60; register += 10)
             {
@@ -173,7 +173,7 @@ namespace RALLENIA.Tests
             SpinWait.SpinUntil(() => updates > 0, 2000);
             Assert.Equal(1, updates);
 
-            Assert.True(Task.Run(polling.Dispose).Wait(2000));
+            await Task.Run(polling.Dispose).WaitAsync(TimeSpan.FromSeconds(2));
             device.InputRegisters[40] = 800;
             Thread.Sleep(500);
             Assert.Equal(1, updates);
