@@ -99,7 +99,8 @@ namespace RALLENIA
         {
             Off = 0,
             GroupWise = 1,
-            Sequential = 2
+            Sequential = 2,
+            UserDefined = 3
         }
         public enum RALLENIA52_ControlMode
         {
@@ -663,7 +664,7 @@ namespace RALLENIA
             {
                 if (master == null)
                     return RALLENIA52_SequenceMode.Off;
-                // Only the lowest two bits are kept, giving 0 to 3, and 3 has no named member.
+                // Only the lowest two bits are kept, giving 0 to 3; 3 is UserDefined.
                 return (RALLENIA52_SequenceMode)(master.ReadHoldingRegisters((ushort)SequenceModeRegister, 1)[0]&0x03);
             }
             catch

@@ -20,6 +20,7 @@ namespace ValreNia
             Device = device;
             this.DataContext = Device;
             Device.ConnectionLost += Device_ConnectionLost;
+            Device.ShowAboutWindow += Device_ShowAboutWindow;
             InitializeComponent();
             // This must follow InitializeComponent because it sets named controls. In the other
             // branding, the XAML icon, image and button captions stay.
@@ -64,6 +65,12 @@ namespace ValreNia
                 cd.Show();
                 Close();
             });
+            }
+
+        private void Device_ShowAboutWindow(object sender, EventArgs e)
+            {
+            var program = System.Reflection.Assembly.GetExecutingAssembly().GetName();
+            MessageBox.Show(this, "RALLENIA-52 Client " + program.Name + " " + program.Version, "About");
             }
 
         public event PropertyChangedEventHandler PropertyChanged;

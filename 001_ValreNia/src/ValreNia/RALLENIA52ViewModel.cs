@@ -180,10 +180,9 @@ namespace ValreNia
                 return new RelayCommand(
                     _ =>
                     {
-                        // While a cancel is still pending, the previous polling loop has not
-                        // finished. RunWorkerAsync would throw InvalidOperationException if the
-                        // worker were still busy.
-                        if (worker.CancellationPending) return;
+                        // While the worker is busy, the previous polling loop has not finished, and
+                        // RunWorkerAsync would throw InvalidOperationException.
+                        if (worker.IsBusy) return;
 
                         // attempt to connect
                         RALLENIA.ErrorHandler += ErrorHandling;
@@ -191,17 +190,21 @@ namespace ValreNia
 
                         if (Connected)
                         {
-                            // fill controller RALLENIA channel collection
-                            for (int i = 0; i < 4; ++i)
+                            // fill controller RALLENIA channel collection; a connect after Change IP
+                            // keeps the channels and handlers of the first
+                            for (int i = RALLENIAChannelCollection.Count; i < 4; ++i)
                             {
                                 RALLENIAChannel channel = new RALLENIAChannel(RALLENIA, i);
                                 RALLENIAChannelCollection.Add(channel);
                             }
+                            RALLENIA.SequenceModeChanged -= RALLENIA_SequenceModeChanged;
                             RALLENIA.SequenceModeChanged += RALLENIA_SequenceModeChanged;
+                            RALLENIA.ControlModeChanged -= RALLENIA_ControlModeChanged;
                             RALLENIA.ControlModeChanged += RALLENIA_ControlModeChanged;
 
                             // start a thread to listen to device's reading
                             worker.WorkerSupportsCancellation = true;
+                            worker.DoWork -= Worker_DoWork;
                             worker.DoWork += Worker_DoWork;
                             worker.RunWorkerAsync();
 
@@ -551,6 +554,67 @@ namespace ValreNia
 
         #endregion
     }
+    #endregion
+
+    #region - RALLENIA52ViewModel -
+
+    /// <summary>
+    /// The RALLENIA52 driver with the device-wide settings that the window binds and that a
+    /// settings file holds
+    /// </summary>
+    public class RALLENIA52ViewModel : RALLENIA52
+    {
+        public event EventHandler<RALLENIA52_SequenceMode> SequenceModeChanged;
+
+        public event EventHandler<RALLENIA52_ControlMode> ControlModeChanged;
+
+        /// <summary>
+        /// The gap that ApplyGapTimeCommand writes; it starts as the device's value on connecting.
+        /// </summary>
+        public int GapTime_us { get; set; }
+
+        /// <summary>
+        /// Reads the device while connected; without a connection it holds what was set, so that
+        /// a settings file read back holds the file's value.
+        /// </summary>
+        public RALLENIA52_SequenceMode SequenceMode
+        {
+            get { return (IsConnected ? GetSequenceMode() : null) ?? sequenceMode; }
+            set
+            {
+                sequenceMode = value;
+                SetSequenceMode(value);
+                SequenceModeChanged?.Invoke(this, value);
+            }
+        }
+
+        /// <summary>
+        /// Reads the device while connected; without a connection it holds what was set.
+        /// </summary>
+        public RALLENIA52_ControlMode ControlMode
+        {
+            get { return (IsConnected ? GetControlMode() : null) ?? controlMode; }
+            set
+            {
+                controlMode = value;
+                SetControlMode(value);
+                ControlModeChanged?.Invoke(this, value);
+            }
+        }
+
+        public override bool Initialize(string address, bool highSpeed = false)
+        {
+            if (!base.Initialize(address, highSpeed))
+                return false;
+            GapTime_us = GetTimeGapToNextTrigger_us();
+            return true;
+        }
+
+        private RALLENIA52_SequenceMode sequenceMode;
+
+        private RALLENIA52_ControlMode controlMode;
+    }
+
     #endregion
 
     #region - Convertors -

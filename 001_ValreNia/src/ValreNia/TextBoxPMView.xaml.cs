@@ -25,7 +25,7 @@ namespace ValreNia
                 value -= (int)minus;
                 // The minus button never goes below 1. Example: 1 - 1 = 0 is raised back to 1.
                 value = Math.Max(1, value);
-                (this.DataContext as RALLENIA.MinMaxModel).FieldValue = value;
+                (this.DataContext as MinMaxModel).FieldValue = value;
             }
         }
         private void PlusDown(object sender, RoutedEventArgs e)
@@ -37,7 +37,7 @@ namespace ValreNia
                 // here.
                 double plus = Math.Max(1, 0.2 * value);
                 value += (int)plus;
-                (this.DataContext as RALLENIA.MinMaxModel).FieldValue = value;
+                (this.DataContext as MinMaxModel).FieldValue = value;
             }
         }
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
@@ -50,7 +50,7 @@ namespace ValreNia
 
         private void TextField_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // Enter pushes the typed text to the bound FieldValue at once, without waiting for the
+            // Enter pushes the typed text to the bound ViewText at once, without waiting for the
             // binding's normal update trigger.
             if (e.Key == Key.Enter)
             {
