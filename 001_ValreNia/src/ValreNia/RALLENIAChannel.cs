@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.Xml.Serialization;
 
@@ -30,9 +31,9 @@ namespace ValreNia
             FlashDurationModel.Min = rallenia.GetMinFlashTime_us();
             FlashDurationModel.Max = rallenia.GetMaxFlashTime_us();
             ReadChannelDataFromRALLENIA();
-            CurrentModel.ValueChanged = () => { if (CurrentModel.FieldValue != current_mA) rallenia.SetChannelTargetCurrent_mA(current_mA = CurrentModel.FieldValue, channel); };
-            VoltageModel.ValueChanged = () => { if (VoltageModel.FieldValue != voltage_mV) rallenia.SetChannelTargetVoltage_mV(voltage_mV = VoltageModel.FieldValue, channel); };
-            FlashDurationModel.ValueChanged = () => { if (FlashDurationModel.FieldValue != flashDuration_us) rallenia.SetChannelTargetFlashLength_us(flashDuration_us = FlashDurationModel.FieldValue, channel); };
+            CurrentModel.ValueChanged = () => rallenia.SetChannelTargetCurrent_mA(current_mA = CurrentModel.FieldValue, channel);
+            VoltageModel.ValueChanged = () => rallenia.SetChannelTargetVoltage_mV(voltage_mV = VoltageModel.FieldValue, channel);
+            FlashDurationModel.ValueChanged = () => rallenia.SetChannelTargetFlashLength_us(flashDuration_us = FlashDurationModel.FieldValue, channel);
         }
 
         #endregion
@@ -46,19 +47,19 @@ namespace ValreNia
         public int Current_mA
         {
             get { return current_mA; }
-            set { CurrentModel.FieldValue = current_mA = value; }
+            set { Show(CurrentModel, current_mA = value); }
         }
 
         public int Voltage_mV
         {
             get { return voltage_mV; }
-            set { VoltageModel.FieldValue = voltage_mV = value; }
+            set { Show(VoltageModel, voltage_mV = value); }
         }
 
         public int FlashDuration_us
         {
             get { return flashDuration_us; }
-            set { FlashDurationModel.FieldValue = flashDuration_us = value; }
+            set { Show(FlashDurationModel, flashDuration_us = value); }
         }
 
         [XmlIgnore]
@@ -179,6 +180,17 @@ namespace ValreNia
         private int voltageRead;
 
         private int errorCode;
+
+        /// <summary>
+        /// Shows a target in its editor without the editor writing it to the device
+        /// </summary>
+        private static void Show(MinMaxModel model, int value)
+        {
+            Action write = model.ValueChanged;
+            model.ValueChanged = null;
+            model.FieldValue = value;
+            model.ValueChanged = write;
+        }
 
         private bool GetTrigger(int line)
         {
