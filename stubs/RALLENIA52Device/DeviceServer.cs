@@ -109,20 +109,20 @@ namespace RALLENIA52Device
                     return request;
                 case 16:
                     if (address + value > HoldingRegisters.Length)
-                        return Exception(function, 2);
+                        return ExceptionAnswer(function, 2);
                     for (int i = 0; i < value; i++)
                         HoldingRegisters[address + i] = (ushort)((request[6 + 2 * i] << 8) | request[7 + 2 * i]);
                     return request[..5];
                 default:
                     // Illegal function.
-                    return Exception(function, 1);
+                    return ExceptionAnswer(function, 1);
             }
         }
 
         private static byte[] ReadBits(byte function, bool[] bits, int address, int count)
         {
             if (address + count > bits.Length)
-                return Exception(function, 2);
+                return ExceptionAnswer(function, 2);
             byte[] answer = new byte[2 + (count + 7) / 8];
             answer[0] = function;
             answer[1] = (byte)((count + 7) / 8);
@@ -135,7 +135,7 @@ namespace RALLENIA52Device
         private static byte[] ReadRegisters(byte function, ushort[] registers, int address, int count)
         {
             if (address + count > registers.Length)
-                return Exception(function, 2);
+                return ExceptionAnswer(function, 2);
             byte[] answer = new byte[2 + 2 * count];
             answer[0] = function;
             answer[1] = (byte)(2 * count);
@@ -150,7 +150,7 @@ namespace RALLENIA52Device
         /// <summary>
         /// Exception response; code 1 is an illegal function, 2 an illegal data address.
         /// </summary>
-        private static byte[] Exception(byte function, byte code)
+        private static byte[] ExceptionAnswer(byte function, byte code)
         {
             return new byte[] { (byte)(function | 0x80), code };
         }

@@ -57,6 +57,7 @@ namespace RALLENIA.Tests
             private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
             private readonly StringBuilder output = new StringBuilder();
             private readonly Process process;
+            private readonly Thread reader;
 
             public ChangeMacRun()
             {
@@ -69,12 +70,13 @@ namespace RALLENIA.Tests
                 };
                 process = Process.Start(start);
                 // Prompts end without a newline, so the output is read as it comes.
-                new Thread(() =>
+                reader = new Thread(() =>
                 {
                     var buffer = new char[256];
                     for (int read; (read = process.StandardOutput.Read(buffer, 0, buffer.Length)) > 0;)
                         lock (output) output.Append(buffer, 0, read);
-                }) { IsBackground = true }.Start();
+                }) { IsBackground = true };
+                reader.Start();
             }
 
             /// <summary>
@@ -95,8 +97,7 @@ namespace RALLENIA.Tests
 
             public string Finish()
             {
-                Assert.True(process.WaitForExit(Timeout), "The tool did not end:\n" + Output);
-                Thread.Sleep(100);
+                Assert.True(process.WaitForExit(Timeout) && reader.Join(Timeout), "The tool did not end:\n" + Output);
                 return Output;
             }
 
