@@ -152,6 +152,10 @@ namespace RALLENIA.Tests
             unreachable.ErrorHandler += (sender, code, text) => errorCode = code;
             Assert.False(unreachable.Initialize("127.0.0.2"));
             Assert.Equal(-1, errorCode);
+
+            errorCode = 0;
+            Assert.False(unreachable.Reconnect());
+            Assert.Equal(-1, errorCode);
         }
 
         [Fact]
@@ -177,6 +181,28 @@ namespace RALLENIA.Tests
             device.InputRegisters[40] = 800;
             Thread.Sleep(500);
             Assert.Equal(1, updates);
+        }
+
+        [Fact]
+        public async Task ACheckThatThrowsEndsThePollWithABrokenConnectionError()
+        {
+            var polling = new RALLENIA52 { PollingTimeMilliseconds = 100 };
+            int errorCode = 0;
+            polling.ErrorHandler += (sender, code, text) => errorCode = code;
+            Assert.True(polling.Initialize("127.0.0.1"));
+
+            // A fifth channel has no place in the caches sized at Initialize, so its check throws.
+            device.InputRegisters[0] = 5;
+            try
+            {
+                SpinWait.SpinUntil(() => errorCode != 0, 2000);
+            }
+            finally
+            {
+                device.InputRegisters[0] = 4;
+            }
+            Assert.Equal(RALLENIABase.ErrorConnectionBroken, errorCode);
+            await Task.Run(polling.Dispose).WaitAsync(TimeSpan.FromSeconds(2));
         }
     }
 }

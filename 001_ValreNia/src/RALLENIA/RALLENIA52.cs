@@ -133,9 +133,9 @@ namespace RALLENIA
         #endregion
         public override bool Reconnect()
         {
-            // Assumes an earlier Initialize set client and master, otherwise this throws.
-            client.Close();
-            master.Dispose();
+            // Either may be missing after a failed Initialize or operation-mode read.
+            client?.Close();
+            master?.Dispose();
             return Initialize(ipAddress);
         }
         /// <summary>
@@ -469,7 +469,8 @@ namespace RALLENIA
         {
 
             // The value is written before the total current is checked. If the check fails, the
-            // new value stays on the device and false is returned.
+            // previous value is written back and false is returned.
+            int previous = GetChannelTargetCurrent_mA(channel);
             master?.WriteSingleRegister((ushort)((ushort)RALLENIA52HoldingRegister.Channel_TargetCurrent + channel * ChannelStep), (ushort)current);
             // check if current is in safe region
             if (CheckCurrentOfSteadyOnChannels())
@@ -478,6 +479,7 @@ namespace RALLENIA
             }
             else
             {
+                master?.WriteSingleRegister((ushort)((ushort)RALLENIA52HoldingRegister.Channel_TargetCurrent + channel * ChannelStep), (ushort)previous);
                 MessageBox.Show("Total current of all channels running in steady mode is above 4 A.", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return false;
             }
@@ -788,7 +790,8 @@ namespace RALLENIA
         public override int GetTimeGapToNextTrigger_us()
         {
             var vals = master?.ReadHoldingRegisters((ushort)(RALLENIA52HoldingRegister.Device_TimeGapBetweenTriggers), 1);
-            // Throws a NullReferenceException when not connected, unlike the other getters.
+            if (vals == null)
+                return 0;
             return vals[0];
         }
 

@@ -8,7 +8,8 @@ namespace RALLENIA
   {
     /// <summary>
     /// Error code that derived drivers can pass to ErrorHandler for a broken connection. The poll
-    /// itself passes on whatever nonzero code CheckErrorOnConnection returns.
+    /// itself passes on whatever nonzero code CheckErrorOnConnection returns, and this one when a
+    /// check throws.
     /// </summary>
     public const int ErrorConnectionBroken = 1001;
     private readonly AutoResetEvent resetEvent = new AutoResetEvent(false);
@@ -304,12 +305,13 @@ namespace RALLENIA
           }
         } while (!worker.CancellationPending);
       }
-      catch
+      catch (Exception ex)
       {
+        // A check that throws ends polling like a lost connection, and is reported as one.
+        OnConnectionError(ErrorConnectionBroken, ex.Message);
       }
 
-      // Reached after cancellation or after any exception from a check. Exceptions are swallowed,
-      // so the poll just ends and raises no error event.
+      // Reached after cancellation or after an exception from a check, reported above.
       resetEvent.Set();
     }
 
@@ -346,6 +348,8 @@ namespace RALLENIA
         pollThread.CancelAsync();
         resetEvent.WaitOne();
         pollThread.Dispose();
+        // A second call finds no poll to wait for.
+        pollThread = null;
       }
     }
 

@@ -316,6 +316,7 @@ namespace ValreNia
                             ConnectionLost?.Invoke(this, EventArgs.Empty);
                             Connected = false;
                             OnPropertyChanged(string.Empty);
+                            worker.CancelAsync();
                         }
                     },
                     _ => { return Connected; }
@@ -336,6 +337,8 @@ namespace ValreNia
                             RALLENIA.Reset();
                             ConnectionLost?.Invoke(this, EventArgs.Empty);
                             Connected = false;
+                            OnPropertyChanged(string.Empty);
+                            worker.CancelAsync();
                         }
                     },
                     _ => { return Connected; }

@@ -142,8 +142,8 @@ namespace RALLENIA
         /// </summary>
         public override bool Reconnect()
         {
-            client.Close();
-            master.Dispose();
+            client?.Close();
+            master?.Dispose();
 
             return Initialize(ipAddress);
         }
@@ -518,7 +518,7 @@ namespace RALLENIA
         
         public override int GetTimeGapToNextTrigger_us()
         {
-            return (master?.ReadHoldingRegisters((ushort)RALLENIA52HoldingRegister.Device_TimeGapBetweenTriggers, 1))[0];
+            return master?.ReadHoldingRegisters((ushort)RALLENIA52HoldingRegister.Device_TimeGapBetweenTriggers, 1)[0] ?? 0;
         }
 
         public override bool SetTimeGapToNextTrigger_us(int time_us)
@@ -538,7 +538,7 @@ namespace RALLENIA
 
         public override int GetChannelTriggerInputLines_OR(int channel = 0)
         {
-            return (master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_OR), 1))[0];
+            return master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_OR), 1)[0] ?? 0;
         }
 
         public override bool SetChannelTriggerInputLines_AND(int bitMask, int channel = 0)
@@ -551,7 +551,7 @@ namespace RALLENIA
 
         public override int GetChannelTriggerInputLines_AND(int channel = 0)
         {
-            return (master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_AND), 1))[0];
+            return master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_AND), 1)[0] ?? 0;
         }
 
         public override bool SetChannelTargetCurrent_mA(int current, int channel = 0)
@@ -563,7 +563,7 @@ namespace RALLENIA
 
         public override int GetChannelTargetCurrent_mA(int channel = 0)
         {
-            return (master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TargetCurrent), 1))[0];
+            return master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TargetCurrent), 1)[0] ?? 0;
         }
 
         public override bool SetChannelTargetFlashLength_us(int time_us, int channel = 0)
@@ -577,7 +577,7 @@ namespace RALLENIA
         public override int GetChannelTargetFlashLength_us(int channel = 0)
         {
             var t = master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TargetFlashLength), 2);
-            return (t[0] << 16) + t[1];
+            return t == null ? 0 : (t[0] << 16) + t[1];
         }
 
         public override bool SetFlashDelay_us(int time_us, int channel = 0)
@@ -604,7 +604,7 @@ namespace RALLENIA
         public override RALLENIA_OperationMode GetChannelOperationMode(int channel = 0)
         {
             var ralleniaMode = master?.ReadHoldingRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_OperationMode), 1);
-            return RALLENIA52ModeToOperationMode((RALLENIA52_OperationMode)ralleniaMode[0]);
+            return RALLENIA52ModeToOperationMode((RALLENIA52_OperationMode)(ralleniaMode?[0] ?? 0));
         }        
         #endregion //Public methods
 
