@@ -5,7 +5,7 @@ using Xunit;
 namespace RALLENIA.Tests
 {
     /// <summary>
-    /// Part 1's MinMaxModel, compiled in by link, behind the window's + and - fields.
+    /// The client's MinMaxModel, compiled in by link, behind the window's + and - fields.
     /// </summary>
     public class MinMaxModelTests
     {

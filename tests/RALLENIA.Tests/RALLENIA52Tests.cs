@@ -8,7 +8,7 @@ using OperationMode = RALLENIA.RALLENIABase.RALLENIA_OperationMode;
 namespace RALLENIA.Tests
 {
     /// <summary>
-    /// Part 2's RALLENIA52 and the shared RALLENIABase, joined as a caller joins them: through
+    /// RALLENIA/src/RALLENIA's RALLENIA52 and the shared RALLENIABase, joined as a caller joins them: through
     /// Initialize("127.0.0.1") and the Modbus replacement to the device stand-in.
     /// </summary>
     [Collection("Device")]
