@@ -59,31 +59,31 @@ namespace RALLENIA_52_ChangeMAC
             Console.WriteLine(" erfolgreich.\n"); 
             
             // MAC-Addresse einlesen
-            string sMag = "70-B3-D5-E0-3";
-            int dir = 0;
+            string sMac = "70-B3-D5-E0-3";
+            int digits = 0;
             Console.Write("Bitte MAC-Adresse eingeben wie auf dem Label angegeben.\n");
-            Console.Write("MAC Addresse vervollständigen: " + sMag);
+            Console.Write("MAC Addresse vervollständigen: " + sMac);
             // Reads exactly three hex digits; only lowercase a-f are accepted, any other key is
             // erased from the screen and does not count.
-            while (dir < 3)
+            while (digits < 3)
             {
                 char c = Console.ReadKey().KeyChar;
                 if ((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f'))
                 {                   
-                    sMag += c;
-                    dir++;
+                    sMac += c;
+                    digits++;
                     // A dash follows the first digit, giving the form 70-B3-D5-E0-3x-yy with 17
                     // characters, which the fixed substring offsets below rely on.
-                    if (dir == 1)
+                    if (digits == 1)
                     {
-                        sMag += "-";
+                        sMac += "-";
                         Console.Write('-');
                     }
                 }
                 else
                     Console.Write("\b \b");
             }
-            Console.Write("\nVollständige neue MAC Addresse: " + sMag + "\n");     
+            Console.Write("\nVollständige neue MAC Addresse: " + sMac + "\n");     
 
             // ChangeKey schreiben
             rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedAccessKey, 0x6E09);
@@ -97,18 +97,18 @@ namespace RALLENIA_52_ChangeMAC
             rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedProductionWeek, pw);
 
             // MAC-Addresse schreiben
-            rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress, (ushort)(UInt16.Parse(sMag.Substring(0, 2), System.Globalization.NumberStyles.HexNumber) + (UInt16.Parse(sMag.Substring(3, 2), System.Globalization.NumberStyles.HexNumber) * 0x100)));
+            rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress, (ushort)(UInt16.Parse(sMac.Substring(0, 2), System.Globalization.NumberStyles.HexNumber) + (UInt16.Parse(sMac.Substring(3, 2), System.Globalization.NumberStyles.HexNumber) * 0x100)));
             // Each register holds two MAC bytes, the earlier byte in the low half, e.g. "70-B3"
             // becomes 0x70 + 0xB3*0x100 = 0xB370.
-            rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress+1, (ushort)(UInt16.Parse(sMag.Substring(6, 2), System.Globalization.NumberStyles.HexNumber) + (UInt16.Parse(sMag.Substring(9, 2), System.Globalization.NumberStyles.HexNumber) * 0x100)));
-            rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress+2, (ushort)(UInt16.Parse(sMag.Substring(12, 2), System.Globalization.NumberStyles.HexNumber) + (UInt16.Parse(sMag.Substring(15, 2), System.Globalization.NumberStyles.HexNumber) * 0x100)));            
+            rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress+1, (ushort)(UInt16.Parse(sMac.Substring(6, 2), System.Globalization.NumberStyles.HexNumber) + (UInt16.Parse(sMac.Substring(9, 2), System.Globalization.NumberStyles.HexNumber) * 0x100)));
+            rallenia_device.SetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress+2, (ushort)(UInt16.Parse(sMac.Substring(12, 2), System.Globalization.NumberStyles.HexNumber) + (UInt16.Parse(sMac.Substring(15, 2), System.Globalization.NumberStyles.HexNumber) * 0x100)));            
            
            // Kontrolle lesen         
             UInt16 pw_ = rallenia_device.GetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedProductionWeek);
-            UInt16[] mag_ = new UInt16[3];
-            mag_[0] = rallenia_device.GetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress);
-            mag_[1] = rallenia_device.GetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress + 1);
-            mag_[2] = rallenia_device.GetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress + 2);
+            UInt16[] mac_ = new UInt16[3];
+            mac_[0] = rallenia_device.GetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress);
+            mac_[1] = rallenia_device.GetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress + 1);
+            mac_[2] = rallenia_device.GetHoldingRegister((ushort)RALLENIA52ReservedHoldingRegister.Device_ReservedMACAdress + 2);
 
             // Einstellung in den RALLENIA speichern
             rallenia_device.SaveSettings();
@@ -118,9 +118,9 @@ namespace RALLENIA_52_ChangeMAC
             Console.WriteLine("Die programmierte Produktionswoche ist : " + (pw_ /0x100).ToString() + "/" + (pw_ & 0xFF).ToString() + ".");
             // Low byte is printed first for each register, mirroring the byte order used when
             // writing.
-            Console.WriteLine("Die programmierte MAC- Adresse ist : "  + (mag_[0] & 0xFF).ToString("X2") + "-" + (mag_[0] / 0x100).ToString("X2") + "-"
-                                                                        + (mag_[1] & 0xFF).ToString("X2") + "-" + (mag_[1] / 0x100).ToString("X2") + "-"
-                                                                        + (mag_[2] & 0xFF).ToString("X2") + "-" + (mag_[2] / 0x100).ToString("X2"));
+            Console.WriteLine("Die programmierte MAC- Adresse ist : "  + (mac_[0] & 0xFF).ToString("X2") + "-" + (mac_[0] / 0x100).ToString("X2") + "-"
+                                                                        + (mac_[1] & 0xFF).ToString("X2") + "-" + (mac_[1] / 0x100).ToString("X2") + "-"
+                                                                        + (mac_[2] & 0xFF).ToString("X2") + "-" + (mac_[2] / 0x100).ToString("X2"));
             Console.WriteLine("Die neue MAC-Adresse wird nach dem nächsten Boot wirksam.\n");
             Console.WriteLine("Betätigen Sie eine Taste zum beenden.\n");
             Console.ReadKey();

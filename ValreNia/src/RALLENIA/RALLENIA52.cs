@@ -315,8 +315,8 @@ namespace RALLENIA
 
         public override string GetIORevision()
         {
-            ushort rawHwr = master?.ReadInputRegisters((ushort)RALLENIA52InputRegister.Device_IORevision, 1)[0] ?? 0;
-            return string.Format("{0}.{1:000}", rawHwr / 0x100, rawHwr % 0x100);
+            ushort rawIor = master?.ReadInputRegisters((ushort)RALLENIA52InputRegister.Device_IORevision, 1)[0] ?? 0;
+            return string.Format("{0}.{1:000}", rawIor / 0x100, rawIor % 0x100);
         }
 
         public override int GetProductionWeek()
