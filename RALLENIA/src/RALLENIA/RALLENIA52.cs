@@ -12,9 +12,6 @@ namespace RALLENIA
     {
         #region Class variables
         int numberOfChannels = -1;
-        /// <summary>
-        /// Also reused as the retry limit in WaitForTuneToFinish.
-        /// </summary>
         const int ChannelStep = 10;
         const int IpPort = 502;
         #endregion //Class variables
@@ -727,7 +724,7 @@ namespace RALLENIA
                 System.Threading.Thread.Sleep(100);
                 state = GetChannelTuningStatus(channel);
                 if (state != TuningStates.InProgress) break;
-            } while (count++ < ChannelStep);
+            } while (count++ < 10);
             return state == TuningStates.Successful;
         }
         #endregion

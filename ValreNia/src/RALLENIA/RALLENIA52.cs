@@ -489,7 +489,7 @@ namespace RALLENIA
             double currentSum = 0;
             // Sums target currents of the steady-on channels only. Each channel costs two register
             // reads.
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < numberOfChannels; i++)
             {
                 if (GetChannelOperationMode(i) == RALLENIA_OperationMode.SteadyOn)
                     currentSum += GetChannelTargetCurrent_mA(i);
@@ -617,8 +617,8 @@ namespace RALLENIA
             }
             return 0;
         }
-        private int[] lastCurrentRead_mA = new int[4];
-        private int[] lastChannelErrorCode = new int[4];
+        private int[] lastCurrentRead_mA = new int[numberOfChannels];
+        private int[] lastChannelErrorCode = new int[numberOfChannels];
         /// <summary>
         /// Reads fresh values, which also refreshes the caches. Returns true if the last current or
         /// the channel error code changed since the previous read.

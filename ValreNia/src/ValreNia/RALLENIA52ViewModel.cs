@@ -543,13 +543,13 @@ namespace ValreNia
         }
 
         /// <summary>
-        /// Stores the reported error code and reconnects when an LED failure is reported
+        /// Stores the reported error code and reconnects when the connection is reported broken
         /// </summary>
         private void ErrorHandling(RALLENIABase ralleniaBase, int errorCode, string errorText)
         {
             ErrorCode = errorCode;
             // Any other code is only stored.
-            if (errorCode == 1001)
+            if (errorCode == RALLENIABase.ErrorConnectionBroken)
             {
                 RALLENIA.Reconnect();
             }
