@@ -377,9 +377,7 @@ namespace RALLENIA
         {
             if (channel >= 0 && master != null)
             {
-                // A null master is excluded above, so stat is non-null here.
-                var stat = master?.ReadInputRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52InputRegister.Channel_TuningStatus), 1);
-                return (TuningStates)stat[0];
+                return (TuningStates)master.ReadInputRegisters((ushort)((channel * ChannelStep) + (int)RALLENIA52InputRegister.Channel_TuningStatus), 1)[0];
             }
             return TuningStates.Failed;            
         }
@@ -445,7 +443,7 @@ namespace RALLENIA
         public override bool SaveSettings()
         {
             // Writing this value to the register makes the device store its current settings.
-            master?.WriteSingleRegister((ushort)RALLENIA52HoldingRegister.Device_MagicNumberStoreCurrentSettings, (ushort)12345);
+            master?.WriteSingleRegister((ushort)RALLENIA52HoldingRegister.Device_MagicNumberStoreCurrentSettings, 12345);
             return true;
         }
 
@@ -528,7 +526,7 @@ namespace RALLENIA
         {
              // The AND mask is cleared before the OR mask is written, so that only one combination
              // applies.
-             master?.WriteSingleRegister((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_AND), (ushort)0);
+             master?.WriteSingleRegister((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_AND), 0);
              master?.WriteSingleRegister((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_OR), (ushort)bitMask);
              return true;
         }
@@ -541,7 +539,7 @@ namespace RALLENIA
         public override bool SetChannelTriggerInputLines_AND(int bitMask, int channel = 0)
         {   
             // The OR mask is cleared first, so that only the AND combination applies.
-            master?.WriteSingleRegister((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_OR), (ushort)0);
+            master?.WriteSingleRegister((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_OR), 0);
             master?.WriteSingleRegister((ushort)((channel * ChannelStep) + (int)RALLENIA52HoldingRegister.Channel_TriggerInputLines_AND), (ushort)bitMask);
             return true;
         }

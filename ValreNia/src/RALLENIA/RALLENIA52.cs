@@ -107,7 +107,7 @@ namespace RALLENIA
             CurrentControlMode = 0,
             VoltageControlMode = 1
         }
-        protected new string ipAddress = "192.168.0.99";
+        protected string ipAddress = "192.168.0.99";
         /// <summary>
         /// Fixed trigger channel count, also the size of the per-channel cache arrays below.
         /// </summary>
@@ -180,7 +180,7 @@ namespace RALLENIA
                 Initialize();
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure while connecting or initializing is reported as error -1 and returns
                 // false.
@@ -574,9 +574,7 @@ namespace RALLENIA
                 var vals = master?.ReadHoldingRegisters((ushort)((ushort)RALLENIA52HoldingRegister.Channel_OperationMode + channel * ChannelStep), 1);
                 // If the master is missing the mode falls back to register value 0, which maps to
                 // Off.
-                var mode = vals?[0] as ushort?;
-                var val = (RALLENIA52_OperationMode?)mode;
-                return RALLENIA52ModeToOperationMode(val ?? default(RALLENIA52_OperationMode));
+                return RALLENIA52ModeToOperationMode((RALLENIA52_OperationMode)(vals?[0] ?? 0));
             }
             catch
             {
@@ -657,8 +655,8 @@ namespace RALLENIA
        
         public void SetSequenceMode(RALLENIA52_SequenceMode mode)
         {
-            master?.WriteSingleRegister((ushort)SequenceModeRegister, 
-                (ushort)(mode));
+            master?.WriteSingleRegister(SequenceModeRegister, 
+                (ushort)mode);
         }
         public RALLENIA52_SequenceMode? GetSequenceMode()
         {
@@ -667,7 +665,7 @@ namespace RALLENIA
                 if (master == null)
                     return RALLENIA52_SequenceMode.Off;
                 // Only the lowest two bits are kept, giving 0 to 3; 3 is UserDefined.
-                return (RALLENIA52_SequenceMode)(master.ReadHoldingRegisters((ushort)SequenceModeRegister, 1)[0]&0x03);
+                return (RALLENIA52_SequenceMode)(master.ReadHoldingRegisters(SequenceModeRegister, 1)[0]&0x03);
             }
             catch
             {
